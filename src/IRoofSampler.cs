@@ -1,0 +1,10 @@
+namespace TSDynamicWeatherEffects
+{
+    internal interface IRoofSampler
+    {
+        /// <summary>
+        /// Samples at a horizontal position given only by x and z.
+        /// </summary>
+        float SampleRoof(float x, float z);
+    }
+}
