@@ -1,5 +1,8 @@
 namespace TSDynamicWeatherEffects
 {
+    /// <summary>
+    /// Resolves the highest roof over a board column.
+    /// </summary>
     internal interface IRoofSampler
     {
         /// <summary>

@@ -4,14 +4,6 @@ using UnityEngine;
 namespace TSDynamicWeatherEffects
 {
     /// <summary>
-    /// Resolves the highest roof over a board column.
-    /// </summary>
-    internal interface IRoofSampler
-    {
-        float SampleRoof(float x, float z);
-    }
-
-    /// <summary>
     /// A bounded set-associative cache from 0.5m board columns to their highest
     /// roof. A miss spends a small per-frame budget resolving the roof and caches
     /// it for six seconds; cached columns are re-sampled within a trickle budget

@@ -241,7 +241,7 @@ internal sealed class WeatherSyncSession
             while (_pendingDirectReplies.Count > 0)
             {
                 var peer = _pendingDirectReplies.Peek();
-                var directPacket = WeatherPacket.EncodeSnapshot(_board, _localRevision, ActiveState, signalSnap: true);
+                var directPacket = WeatherPacket.EncodeSnapshot(_board, _localRevision, ActiveState, snapImmediate: true);
                 if (!send(peer, directPacket)) break;
                 _pendingDirectReplies.Dequeue();
             }
