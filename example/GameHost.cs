@@ -209,9 +209,9 @@ public sealed class GameHost
         var world = new CollisionWorld();
         var tile = BouncePhysicsLayers.GetQueryFilterByLayerNames("Tile");
         var props = BouncePhysicsLayers.GetQueryFilterByLayerNames("Props");
-        for (var x = -24; x < 24; x += 4)
-            for (var z = -24; z < 24; z += 4)
-                world.AddBox(Box(x, -0.5f, z, x + 4, 0f, z + 4), tile);
+        for (var x = -64; x < 64; x += 8)
+            for (var z = -64; z < 64; z += 8)
+                world.AddBox(Box(x, -0.5f, z, x + 8, 0f, z + 8), tile);
         foreach (var (x, z) in new[] { (3.5f, 3.5f), (8.3f, 3.5f), (3.5f, 8.3f), (8.3f, 8.3f) })
             world.AddBox(Box(x, 0f, z, x + 0.2f, 3f, z + 0.2f), props);
         world.AddBox(Box(HutRoof.min.x, HutRoof.min.y, HutRoof.min.z, HutRoof.max.x, HutRoof.max.y, HutRoof.max.z), props);

@@ -129,8 +129,10 @@ namespace BepInEx.Configuration
 
     internal static class TomlValue
     {
+        /// <summary>Floats get seven significant digits, as the loader's Mono runtime writes them.</summary>
         public static string Write(object value) => value switch
         {
+            float single => single.ToString("G7", CultureInfo.InvariantCulture),
             IFormattable formattable => formattable.ToString(null, CultureInfo.InvariantCulture),
             _ => value?.ToString() ?? "",
         };
