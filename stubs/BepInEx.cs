@@ -169,11 +169,9 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
             : base(file, section, key, description)
         {
-            DefaultValue = defaultValue;
             SetSilently(defaultValue);
         }
 
-        public T DefaultValue { get; }
         public override object BoxedValue => _value;
 
         public T Value

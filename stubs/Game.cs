@@ -343,7 +343,6 @@ namespace Bouncyrock.Physics
                 {
                     point = new Vector3(o[0] + d[0] * enter, o[1] + d[1] * enter, o[2] + d[2] * enter),
                     normal = new Vector3(normal[0], normal[1], normal[2]),
-                    distance = enter,
                 };
             }
             return best < float.PositiveInfinity;

@@ -139,17 +139,15 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Engine.Log("Info", "Unity Log", message);
         public static void LogWarning(object message) => Engine.Log("Warning", "Unity Log", message);
-        public static void LogError(object message) => Engine.Log("Error", "Unity Log", message);
         public static void LogException(Exception exception) => Engine.Log("Error", "Unity Log", exception);
     }
 
     public struct LayerMask
     {
-        private static readonly string[] BuiltIn = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
+        private static readonly string[] BuiltIn = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
 
-        public static int NameToLayer(string layerName) => Array.IndexOf(BuiltIn, layerName) is var i && i >= 0 && layerName.Length > 0 ? i : -1;
+        public static int NameToLayer(string layerName) => layerName is null ? -1 : Array.IndexOf(BuiltIn, layerName);
     }
 
     public static class SystemInfo

@@ -15,7 +15,6 @@ namespace UnityEngine
     public sealed class GUIContent
     {
         public static GUIContent none => new GUIContent();
-        public string text { get; set; } = "";
     }
 
     public sealed class GUIStyleState

@@ -111,9 +111,6 @@ namespace UnityEngine
         private Matrix4x4(float[] m) { _m = m; }
         private float[] M => _m ?? new float[16];
 
-        /// <summary>Row <paramref name="row"/>, column <paramref name="column"/>.</summary>
-        public float this[int row, int column] => M[row * 4 + column];
-
         public static Matrix4x4 identity => new Matrix4x4(new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
 
         public static Matrix4x4 Perspective(float fov, float aspect, float near, float far)
@@ -226,7 +223,6 @@ namespace UnityEngine
     {
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
-        public float distance { get; set; }
     }
 
     public static class Mathf

@@ -42,10 +42,8 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
         }
 
-        public TextureFormat format { get; }
         public bool isReadable { get; private set; } = true;
 
         public void SetPixel(int x, int y, Color color)
@@ -345,16 +343,10 @@ namespace UnityEngine.Rendering
         private readonly List<RecordedCommand> _commands = new List<RecordedCommand>();
 
         public string name { get; set; } = "";
-        public bool Released { get; private set; }
         public IReadOnlyList<RecordedCommand> Commands => _commands;
 
         public void Clear() => _commands.Clear();
-
-        public void Release()
-        {
-            _commands.Clear();
-            Released = true;
-        }
+        public void Release() => _commands.Clear();
 
         public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter, RenderTextureFormat format) =>
             Add($"GetTemporaryRT {Shader.NameOf(nameID)} {width}x{height} {format}");

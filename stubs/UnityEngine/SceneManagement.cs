@@ -19,7 +19,7 @@ namespace UnityEngine.SceneManagement
     public readonly struct Scene : IEquatable<Scene>
     {
         internal Scene(int handle, string name) { this.handle = handle; this.name = name; }
-        public int handle { get; }
+        internal int handle { get; }
         public string name { get; }
         public bool IsValid() => handle != 0;
         public bool Equals(Scene other) => handle == other.handle;
