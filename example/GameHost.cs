@@ -153,6 +153,12 @@ public sealed class GameHost
 
     private void LoadBoard(Guid id, bool gm)
     {
+        if (Camera is not null)
+        {
+            // The game passes through a loading screen, with no board, between two boards.
+            LeaveBoard();
+            Frames(1);
+        }
         Engine.LoadScene("Board", () =>
         {
             Camera = new GameObject("Main Camera").AddComponent<Camera>();
