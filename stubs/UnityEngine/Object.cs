@@ -77,8 +77,6 @@ namespace UnityEngine
             All.Add(this);
         }
 
-        public GameObject() : this("New Game Object") { }
-
         public Transform transform { get; }
         public int layer { get; set; }
         public Scene scene { get; internal set; }
