@@ -297,9 +297,9 @@ namespace TSDynamicWeatherEffects
                     float radius = Mathf.Sqrt(dx * dx + dy * dy);
                     // The ring peaks near radius 0.72–0.74 and is 0 at the edge; corners beyond r
                     // = 1 stay transparent.
-                    float ring = Mathf.SmoothStep(0.32f, 0.72f, radius) * (1f - Mathf.SmoothStep(0.74f, 1f, radius));
+                    float ring = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.32f, 0.72f, radius)) * (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.74f, 1f, radius)));
                     // Adds up to 0.35 alpha at the centre.
-                    float centre = (1f - Mathf.SmoothStep(0f, 0.3f, radius)) * 0.35f;
+                    float centre = (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, 0.3f, radius))) * 0.35f;
                     float alpha = Mathf.Clamp01(ring + centre);
                     pixels[y * size + x] = new Color32(225, 238, 255, (byte)(255f * alpha));
                 }

@@ -139,6 +139,7 @@ namespace TSDynamicWeatherEffects
                     || wind > 2
                     || (auxiliaryFlags & ~0x0F) != 0)
                 {
+                    revision = 0;
                     return false;
                 }
 

@@ -80,6 +80,8 @@ internal sealed class WeatherPhotonSync : IDisposable
         // The board context is refreshed on every tick, even during the retry delay, so edit
         // rights follow GM mode without Photon.
         _session.SetBoardContext(activeBoard, localGm);
+        // Without a room channel the session is told it has no room, so it forgets the last one.
+        if (_channel is null) _session.SetPhotonRoom(activeBoard, 0, localGm, Array.Empty<int>());
         // After a failure, Photon is left alone for 3 seconds instead of failing again every
         // frame.
         if (now < _retryAt)

@@ -130,6 +130,10 @@ internal sealed class WeatherSyncSession
             _localActor = 0;
             _gmActors.Clear();
             _pendingDirectReplies.Clear();
+            // A snapshot from the room that was left does not count, so a rejoin requests again.
+            _hasRemoteSnapshot = false;
+            _lastPublisherActor = 0;
+            _remoteRevision = 0;
             return;
         }
 

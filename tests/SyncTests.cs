@@ -57,6 +57,25 @@ public sealed class SyncTests : HostTests
     }
 
     [Fact]
+    public void APlayerWhoLeavesTheRoomForgetsItsSyncAndRequestsAgainOnRejoining()
+    {
+        var host = OnBoard(gm: false);
+        host.Execute("room 2 1:gm");
+        host.Execute("receive 1 " + Convert.ToHexString(Snap(WeatherKind.Rain, 5)));
+        host.Frames(2);
+        host.Execute("room off");
+        host.Frames(2);
+        Assert.Contains("Only the Game Master can change weather.", host.Execute("show"));
+
+        host.Execute("room 4 1:gm");
+        host.Frames(2);
+        Assert.Contains(PhotonNetwork.Sent, e => WeatherPacket.TryReadRequest((byte[])e.Content, Id));
+        host.Execute("receive 1 " + Convert.ToHexString(Snap(WeatherKind.Snow, 2)));
+        host.Frames(1);
+        Assert.Contains("Active Board Weather:  Snow", host.Execute("show"));
+    }
+
+    [Fact]
     public void PacketsHaveTheDocumentedLayoutAndRoundTrip()
     {
         var state = new WeatherState(WeatherKind.Rain, Intensity.Heavy, WindStrength.Gale, true, false, false, true);
@@ -97,7 +116,9 @@ public sealed class SyncTests : HostTests
     {
         var packet = isRequest ? WeatherPacket.EncodeRequest(Id) : WeatherPacket.EncodeSnapshot(Id, 5, Snow, true);
         packet[offset] = value;
-        Assert.False(isRequest ? WeatherPacket.TryReadRequest(packet, Id) : WeatherPacket.TryReadSnapshot(packet, Id, out _, out _, out _));
+        uint revision = 0;
+        Assert.False(isRequest ? WeatherPacket.TryReadRequest(packet, Id) : WeatherPacket.TryReadSnapshot(packet, Id, out revision, out _, out _));
+        Assert.Equal(0u, revision);
     }
 
     [Fact]
