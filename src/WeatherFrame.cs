@@ -1,6 +1,3 @@
-using BepInEx.Configuration;
-using UnityEngine;
-
 namespace TSDynamicWeatherEffects
 {
     // Per-frame state the view can consume.
@@ -22,16 +19,16 @@ namespace TSDynamicWeatherEffects
         /// its tier's preset rate.
         /// </summary>
         public float RainRate
-            => LightRain * WeatherPresets.Get(Intensity.Light).Item1
-             + ModerateRain * WeatherPresets.Get(Intensity.Moderate).Item1
-             + HeavyRain * WeatherPresets.Get(Intensity.Heavy).Item1;
+            => LightRain * WeatherPresets.Get(Intensity.Light).Rain
+             + ModerateRain * WeatherPresets.Get(Intensity.Moderate).Rain
+             + HeavyRain * WeatherPresets.Get(Intensity.Heavy).Rain;
 
         public float RainVolume(Intensity tier)
         {
-            float a = tier == Intensity.Light ? LightRain :
-                      tier == Intensity.Moderate ? ModerateRain : HeavyRain;
+            float weight = tier == Intensity.Light ? LightRain :
+                           tier == Intensity.Moderate ? ModerateRain : HeavyRain;
             // Weight of one tier scaled by that tier's preset volume.
-            return a * WeatherPresets.Get(tier).Item3;
+            return weight * WeatherPresets.Get(tier).Puddle;
         }
 
         public float RainStrength
@@ -39,7 +36,7 @@ namespace TSDynamicWeatherEffects
         /// <summary>
         /// Normalised to heavy snow, so fully blended heavy snow gives 1.
         /// </summary>
-        public float SnowStrength => SnowRate / WeatherPresets.Get(Intensity.Heavy).Item2;
+        public float SnowStrength => SnowRate / WeatherPresets.Get(Intensity.Heavy).Snow;
 
         /// <summary>
         /// Puddles can keep this true after rain and snow have stopped.

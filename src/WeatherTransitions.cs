@@ -83,7 +83,7 @@ namespace TSDynamicWeatherEffects
                 tier == Intensity.Light ? 1f : 0f,
                 tier == Intensity.Moderate ? 1f : 0f,
                 tier == Intensity.Heavy ? 1f : 0f, 0f, 0f);
-            return new WeatherFrame(0, 0, 0, kind == WeatherKind.Snow ? WeatherPresets.Get(tier).Item2 : 0f, 0f);
+            return new WeatherFrame(0, 0, 0, kind == WeatherKind.Snow ? WeatherPresets.Get(tier).Snow : 0f, 0f);
         }
 
         private static WeatherFrame Interpolate(WeatherFrame a, WeatherFrame b, float t, float puddles)
