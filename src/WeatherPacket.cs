@@ -28,7 +28,7 @@ namespace TSDynamicWeatherEffects
         /// </summary>
         public const int RequestBytes = 27;
         public const int SnapshotBytes = 31;
-        public const int MaxBytes = 31;
+        public const int MaxBytes = SnapshotBytes;
 
         /// <summary>
         /// BinaryWriter always writes little-endian, so this constant yields the documented byte

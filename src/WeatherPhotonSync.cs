@@ -156,11 +156,11 @@ internal sealed class WeatherPhotonSync : IDisposable
 
     private sealed class RoomChannel : IDisposable
     {
-        private const byte EventCode = 180;
+        private const byte EventCode = WeatherPacket.EventCode;
         /// <summary>
         /// Inbound payloads longer than this are dropped before they are queued.
         /// </summary>
-        private const int MaxPacketLength = 31;
+        private const int MaxPacketLength = WeatherPacket.MaxBytes;
 
         private readonly WeatherSyncSession _session;
         private readonly ManualLogSource? _log;

@@ -78,7 +78,7 @@ namespace TSDynamicWeatherEffects
         {
             GUILayout.BeginHorizontal();
             GUILayout.Label("Dynamic Weather", _titleStyle);
-            GUILayout.Label("v0.6.4", _versionStyle);
+            GUILayout.Label("v" + WeatherPlugin.PluginVersion, _versionStyle);
             GUILayout.FlexibleSpace();
             if (GUILayout.Button("×", _closeButtonStyle, GUILayout.Width(26), GUILayout.Height(24))) IsOpen = false;
             GUILayout.EndHorizontal();
