@@ -20,7 +20,7 @@ namespace TSDynamicWeatherEffects
         private readonly Material _splashMaterial;
         private readonly Texture2D _splashTexture;
         private readonly PrecipitationMask _mask;
-        private readonly ParticleSystem.Particle[] _visibleParticles;
+        private readonly ParticleSystem.Particle[] _particleBuffer;
         private readonly int _tintProperty;
         private readonly Color _baseTint;
         private readonly float _cullInterval;
@@ -121,7 +121,7 @@ namespace TSDynamicWeatherEffects
                 ConfigureRenderer(_renderer, _material);
                 // Must be assigned before ConfigureEmitter, which copies its length into
                 // maxParticles, so GetParticles never returns more than the array holds.
-                _visibleParticles = new ParticleSystem.Particle[rain ? 1200 : 960];
+                _particleBuffer = new ParticleSystem.Particle[rain ? 1200 : 960];
 
                 ConfigureEmitter(rain);
                 // Runs after ConfigureEmitter, which enables the snow noise module that ApplyWind
@@ -266,8 +266,8 @@ namespace TSDynamicWeatherEffects
                     float armEdge = 0.88f + 0.12f * Mathf.Cos(6f * angle);
                     // Fully opaque while r² ≤ 0.22·edge². On an arm tip (edge 1) that is out to r
                     // ≈ 0.47.
-                    float signedRadius = Mathf.Clamp01((1f - radialSquared / (armEdge * armEdge)) * 1.28f);
-                    float alpha = Mathf.SmoothStep(0f, 1f, signedRadius);
+                    float coverage = Mathf.Clamp01((1f - radialSquared / (armEdge * armEdge)) * 1.28f);
+                    float alpha = Mathf.SmoothStep(0f, 1f, coverage);
                     pixels[y * size + x] = new Color32(255, 255, 255, (byte)(255f * alpha));
                 }
             }
@@ -411,13 +411,13 @@ namespace TSDynamicWeatherEffects
             // Distance along the view ray to the board plane (0 when looking nearly level).
             bool facingDownward = Mathf.Abs(forward.y) > 0.05f;
             // Ray distance to the plane y = boardHeight. A camera 10 above the board looking 45°
-            // down has forward.y ≈ -0.707, so the span is about 14.1. A camera looking upward
-            // gives a negative span, which counts as no board.
-            float camerasLandSpan = facingDownward ? (boardHeight - camTransform.position.y) / forward.y : 0f;
-            // Example: a span of 14.1 gives 8.5. With no board hit the depth is 6. The result is
+            // down has forward.y ≈ -0.707, so the distance is about 14.1. A camera looking upward
+            // gives a negative distance, which counts as no board.
+            float boardDistance = facingDownward ? (boardHeight - camTransform.position.y) / forward.y : 0f;
+            // Example: a distance of 14.1 gives 8.5. With no board hit the depth is 6. The result is
             // kept between near + 0.75 and max(20, near + 0.75).
             float emissionDepth = Mathf.Clamp(
-                camerasLandSpan > 0f ? camerasLandSpan * 0.6f : 6f,
+                boardDistance > 0f ? boardDistance * 0.6f : 6f,
                 camera.nearClipPlane + 0.75f,
                 Mathf.Max(20f, camera.nearClipPlane + 0.75f));
             emissionDepth = slice.ExtendEmissionDepth(
@@ -428,23 +428,23 @@ namespace TSDynamicWeatherEffects
 
             float fovTan = Mathf.Tan(0.5f * camera.fieldOfView * Mathf.Deg2Rad);
             // Orthographic size is already half the view height and does not depend on depth.
-            float screenHeight = camera.orthographic
+            float halfHeight = camera.orthographic
                 ? camera.orthographicSize
                 : emissionDepth * fovTan;
-            float visibleHeight = Mathf.Max(1f, screenHeight * 2f);
+            float visibleHeight = Mathf.Max(1f, halfHeight * 2f);
             float visibleWidth = visibleHeight * camera.aspect;
 
             // The box is centred at emissionDepth, so half of this depth, at most 41% of the gap,
             // keeps the front face beyond the near clip plane. With near 0.3 and depth 1.05 the
             // box is 0.615 deep and its front sits at 0.74.
-            float nearEmissionDistance = Mathf.Min(5.5f, (emissionDepth - camera.nearClipPlane) * 0.82f);
+            float boxDepth = Mathf.Min(5.5f, (emissionDepth - camera.nearClipPlane) * 0.82f);
 
             // Shift the volume slightly up-screen so falling particles cover the lower part of the view.
             Vector3 downwardScreen = Vector3.up - forward * forward.y;
-            Vector3 boardCenter = camTransform.position + forward * emissionDepth
+            Vector3 volumeCenter = camTransform.position + forward * emissionDepth
                 + downwardScreen * (0.16f * visibleHeight);
             Transform hostTransform = _host.transform;
-            float centerShiftSq = (boardCenter - hostTransform.position).sqrMagnitude;
+            float centerShiftSq = (volumeCenter - hostTransform.position).sqrMagnitude;
             // Stop clears _camera, so the first Show after a stop counts as an activation.
             bool justActivated = _camera != camera;
             // Realign when the centre jumps more than one visible height, or the camera turns more
@@ -452,13 +452,13 @@ namespace TSDynamicWeatherEffects
             bool needsRealign = !justActivated
                 && (centerShiftSq > visibleHeight * visibleHeight
                     || Vector3.Dot(forward, hostTransform.forward) < 0.5f);
-            // Blend is 0 at a span of 18 or less and 1 at 52 or more. A span of 35 gives 0.5,
+            // Blend is 0 at a distance of 18 or less and 1 at 52 or more. A distance of 35 gives 0.5,
             // which scales the rate by 0.85.
-            float structureBlend = camerasLandSpan > 0f
-                ? Mathf.InverseLerp(18f, 52f, camerasLandSpan)
+            float distanceBlend = boardDistance > 0f
+                ? Mathf.InverseLerp(18f, 52f, boardDistance)
                 : 0f;
             // Thin out the rate as the board gets farther away.
-            float cameraRate = rate * Mathf.Lerp(1f, 0.7f, structureBlend);
+            float cameraRate = rate * Mathf.Lerp(1f, 0.7f, distanceBlend);
 
             // Clear BEFORE moving on a jump, so world-space particles are not left hanging at the old spot.
             if (justActivated || needsRealign)
@@ -482,10 +482,10 @@ namespace TSDynamicWeatherEffects
 
             // Only retransform when the center or camera orientation actually changed.
             if (justActivated || centerShiftSq > 1e-6f || hostTransform.rotation != camTransform.rotation)
-                hostTransform.SetPositionAndRotation(boardCenter, camTransform.rotation);
+                hostTransform.SetPositionAndRotation(volumeCenter, camTransform.rotation);
 
             // Shape is slightly larger than the visible area.
-            Vector3 box = new Vector3(visibleWidth * 1.24f, visibleHeight * 1.34f, nearEmissionDistance);
+            Vector3 box = new Vector3(visibleWidth * 1.24f, visibleHeight * 1.34f, boxDepth);
             // Resize only when the box changes by more than about 2% of its size (squared
             // difference over 4e-4 of squared size).
             if (justActivated || (box - _box).sqrMagnitude > 4e-4f * box.sqrMagnitude)
@@ -506,7 +506,7 @@ namespace TSDynamicWeatherEffects
             }
 
             // Splashes only when the board is close to the camera.
-            bool playSplashes = spawnSplashes && camerasLandSpan < 38f;
+            bool playSplashes = spawnSplashes && boardDistance < 38f;
             if (_splashHost != null)
             {
                 if (_splashHost.activeSelf != playSplashes)
@@ -533,7 +533,7 @@ namespace TSDynamicWeatherEffects
         /// </summary>
         private void CullParticles(in BoardSlice slice, bool spawnSplashes)
         {
-            int count = _particles.GetParticles(_visibleParticles);
+            int count = _particles.GetParticles(_particleBuffer);
             int write = 0;
             int splashBudget = 0;
             bool dirty = false;
@@ -544,7 +544,7 @@ namespace TSDynamicWeatherEffects
             {
                 // Particle is a struct, so p is a copy and changes reach the system only through
                 // the array and SetParticles.
-                ParticleSystem.Particle p = _visibleParticles[i];
+                ParticleSystem.Particle p = _particleBuffer[i];
                 Vector3 position = p.position;
                 if (slice.Hides(position))
                     continue;
@@ -581,17 +581,17 @@ namespace TSDynamicWeatherEffects
                 }
                 // Survivors are compacted in place; write never passes i, so no slot is
                 // overwritten before it has been read.
-                _visibleParticles[write++] = p;
+                _particleBuffer[write++] = p;
             }
             // Only writes back when the array actually changed.
             if (dirty || write != count)
-                _particles.SetParticles(_visibleParticles, write);
+                _particles.SetParticles(_particleBuffer, write);
         }
 
         private void ConfigureEmitter(bool rain)
         {
             ParticleSystem.MainModule main = _particles.main;
-            main.maxParticles = _visibleParticles.Length;
+            main.maxParticles = _particleBuffer.Length;
             main.startLifetime = rain
                 ? new ParticleSystem.MinMaxCurve(1.05f, 1.55f)
                 : new ParticleSystem.MinMaxCurve(3.4f, 5.2f);
