@@ -36,8 +36,8 @@ namespace TSDynamicWeatherEffects
             // Route through the same mixer group as the atmosphere's own sources.
             if (SimpleSingletonBehaviour<AtmosphereManager>.HasInstance)
             {
-                var exemplar = SimpleSingletonBehaviour<AtmosphereManager>.Instance.GetComponents<AudioSource>();
-                if (exemplar.Length > 0) source.outputAudioMixerGroup = exemplar[0].outputAudioMixerGroup;
+                var atmosphereSources = SimpleSingletonBehaviour<AtmosphereManager>.Instance.GetComponents<AudioSource>();
+                if (atmosphereSources.Length > 0) source.outputAudioMixerGroup = atmosphereSources[0].outputAudioMixerGroup;
             }
             return source;
         }

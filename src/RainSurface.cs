@@ -212,16 +212,15 @@ namespace TSDynamicWeatherEffects
             if (_surfaceAttached)
             {
                 Matrix4x4 projection = GL.GetGPUProjectionMatrix(camera.projectionMatrix, false);
-                Matrix4x4 inverse = projection.inverse;
-                _material.SetMatrix(Projection, inverse);
+                _material.SetMatrix(Projection, projection.inverse);
                 _material.SetMatrix(CameraToWorld, camera.cameraToWorldMatrix);
                 _material.SetVector(Region, _coverage.Texture != null ? _coverage.Region : Vector4.zero);
                 _material.SetVector(Params, new Vector4(_wetness, _ripples, Time.unscaledTime, 0f));
                 // The step is 2.5 pixels in 0..1 screen units; at 1920 pixels wide that is about
                 // 0.0013.
-                float depthDelta = 2.5f / Mathf.Max(1, camera.scaledPixelWidth);
-                float depthDeltaY = 2.5f / Mathf.Max(1, camera.scaledPixelHeight);
-                _material.SetVector(DepthStep, new Vector4(depthDelta, depthDeltaY, 0f, 0f));
+                float depthStepX = 2.5f / Mathf.Max(1, camera.scaledPixelWidth);
+                float depthStepY = 2.5f / Mathf.Max(1, camera.scaledPixelHeight);
+                _material.SetVector(DepthStep, new Vector4(depthStepX, depthStepY, 0f, 0f));
                 _material.SetFloat(Puddles, _puddles);
             }
             if (_dropsAttached) _material.SetFloat(DropAspect, 1f / Mathf.Max(0.01f, camera.aspect));

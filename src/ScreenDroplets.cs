@@ -117,8 +117,8 @@ namespace TSDynamicWeatherEffects
                 float slide = Mathf.Max(0f, drop.Age - drop.Hold);
                 // Slow start, then gravity builds.
                 float fall = slide * (0.38f + 0.62f * Mathf.Clamp01(slide / 2.2f));
-                float wobblePhase = slide > 0f ? Mathf.Sin(slide * 5f + drop.WobblePhase) * 0.0011f : 0f;
-                Vector2 uv = drop.Origin + new Vector2(slide * drop.Drift + wobblePhase, -fall * drop.Speed);
+                float wobble = slide > 0f ? Mathf.Sin(slide * 5f + drop.WobblePhase) * 0.0011f : 0f;
+                Vector2 uv = drop.Origin + new Vector2(slide * drop.Drift + wobble, -fall * drop.Speed);
                 float enter = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(drop.Age / 0.25f));
                 float leave = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((drop.Life - drop.Age) / 1.1f));
                 float opacity = _presence * enter * leave;

@@ -58,12 +58,12 @@ namespace TSDynamicWeatherEffects
         /// <summary>Current horizontal cut level, if one exists.</summary>
         public static BoardSlice ReadSlice()
         {
-            Vector4 point = Shader.GetGlobalVector(GlobalShaderData.ID_HideCubeBoundsCenter);
+            Vector4 center = Shader.GetGlobalVector(GlobalShaderData.ID_HideCubeBoundsCenter);
             Vector4 size = Shader.GetGlobalVector(GlobalShaderData.ID_HideCubeBoundsSize);
-            Bounds site = new(point, size);
-            bool cut = CameraController.TryGetCutVolume(out var volume, out var frustum);
-            // With no active cut volume, the default frustum is passed.
-            return new BoardSlice(site, cut && volume.Active ? frustum : default);
+            Bounds hideVolume = new(center, size);
+            bool cut = CameraController.TryGetCutVolume(out var volume, out var cutBounds);
+            // With no active cut volume, empty bounds are passed.
+            return new BoardSlice(hideVolume, cut && volume.Active ? cutBounds : default);
         }
 
         /// <summary>

@@ -144,22 +144,22 @@ namespace TSDynamicWeatherEffects
             GUILayout.EndVertical();
 
             GUILayout.Space(6);
-            var frame = _session.ActiveState;
+            var latest = _session.ActiveState;
             GUILayout.BeginVertical(_cardStyle);
             GUILayout.Label("Board Visual Effects", _sectionStyle);
             // Each toggle re-reads ActiveState for the same reason, so changes within one pass
             // build on each other.
-            if (DrawToggle(frame.OvercastLighting, "Overcast Sky & Shadows", out bool overcast))
-                _session.TrySetGmState(frame.WithOvercast(overcast), false);
-            frame = _session.ActiveState;
-            if (DrawToggle(frame.WetSurfaces, "Wet Surfaces & Puddles", out bool wet))
-                _session.TrySetGmState(frame.WithWetSurfaces(wet), false);
-            frame = _session.ActiveState;
-            if (DrawToggle(frame.SplashesAndRipples, "Ground Splashes & Ripples", out bool splashes))
-                _session.TrySetGmState(frame.WithSplashesAndRipples(splashes), false);
-            frame = _session.ActiveState;
-            if (DrawToggle(frame.LensDroplets, "Camera Lens Droplets", out bool droplets))
-                _session.TrySetGmState(frame.WithLensDroplets(droplets), false);
+            if (DrawToggle(latest.OvercastLighting, "Overcast Sky & Shadows", out bool overcast))
+                _session.TrySetGmState(latest.WithOvercast(overcast), false);
+            latest = _session.ActiveState;
+            if (DrawToggle(latest.WetSurfaces, "Wet Surfaces & Puddles", out bool wet))
+                _session.TrySetGmState(latest.WithWetSurfaces(wet), false);
+            latest = _session.ActiveState;
+            if (DrawToggle(latest.SplashesAndRipples, "Ground Splashes & Ripples", out bool splashes))
+                _session.TrySetGmState(latest.WithSplashesAndRipples(splashes), false);
+            latest = _session.ActiveState;
+            if (DrawToggle(latest.LensDroplets, "Camera Lens Droplets", out bool droplets))
+                _session.TrySetGmState(latest.WithLensDroplets(droplets), false);
             GUILayout.EndVertical();
         }
 
